@@ -32,7 +32,10 @@ KINDS = [(bool, b'\x68\x01', lambda v: bytes([1, v]), b'\0'),
 def kind(column):
     for v in column:
         if v is not None:
-            return next(k for k in KINDS if isinstance(v, k[0]))
+            for k in KINDS:
+                if isinstance(v, k[0]):
+                    return k
+            raise TypeError('%s values are not supported' % type(v).__name__)
     return KINDS[-1]
 
 
