@@ -14,7 +14,7 @@ namespace IdeaTrackerService
         }
 
         /// <summary>
-        /// Runs until aborted; an exception from any CheckAll ends the thread and all later checks.
+        /// Runs until aborted; a CheckAll that throws is tried again on the next pass.
         /// </summary>
         public void TLoop()
         {
@@ -22,7 +22,14 @@ namespace IdeaTrackerService
             {
                 foreach (TriggerType Type in m_TriggerTypes)
                 {
-                    Type.CheckAll();
+                    try
+                    {
+                        Type.CheckAll();
+                    }
+                    catch (Exception)
+                    {
+                        // A failed check is tried again on the next pass.
+                    }
                 }
                 // One minute between passes, counted after all checks finish, so the interval
                 // grows with the work.

@@ -23,21 +23,22 @@ namespace IdeaTrackerService
 
             m_conn.Open();
 
-            SqlDataReader l_reader = l_cmdSelect.ExecuteReader();
-
-            while( l_reader.Read() )
+            try
             {
-                // Date reminders are never switched off here, so a passed date fires again on
-                // every pass, each minute.
-                if( DateTime.Now > (DateTime)l_reader[ "TriggerDate" ] )
+                SqlDataReader l_reader = l_cmdSelect.ExecuteReader();
+
+                while( l_reader.Read() )
                 {
-                    // Runs while the reader is still open; a failure here skips the Close below
-                    // and leaves m_conn open.
-                    ExecuteTrigger( (Guid)l_reader[ "ID" ], (Guid)l_reader[ "Idea_ID" ] );
+                    if( !(bool)l_reader[ "Deactivated" ] && DateTime.Now > (DateTime)l_reader[ "TriggerDate" ] )
+                    {
+                        ExecuteTrigger( (Guid)l_reader[ "ID" ], (Guid)l_reader[ "Idea_ID" ] );
+                    }
                 }
             }
-
-            m_conn.Close();
+            finally
+            {
+                m_conn.Close();
+            }
 
         }//end CheckAll
 
@@ -62,6 +63,14 @@ namespace IdeaTrackerService
 
             WriteMail( TID, IdeaID );
 
+            l_sqlUpdate = "UPDATE IL_IdeaTriggerDate SET Deactivated = 1 WHERE ID = @ID";
+            l_cmdUpdate = new SqlCommand( l_sqlUpdate, l_connection );
+            l_cmdUpdate.Parameters.Add( "@ID", System.Data.SqlDbType.UniqueIdentifier );
+            l_cmdUpdate.Parameters[ "@ID" ].Value = TID;
+
+            l_connection.Open();
+            l_cmdUpdate.ExecuteNonQuery();
+            l_connection.Close();
         }
 
         private void WriteMail( Guid TID, Guid IdeaID )
@@ -74,40 +83,46 @@ namespace IdeaTrackerService
             l_cmdQuery.Parameters[ "@ID" ].Value = IdeaID;
 
             l_connection.Open();
-            SqlDataReader l_reader = l_cmdQuery.ExecuteReader();
+            try
+            {
+                SqlDataReader l_reader = l_cmdQuery.ExecuteReader();
 
-            // Read's result is not checked; if the idea row is gone, the column reads below throw.
-            l_reader.Read();
-            XmlDocument l_xmlDoc = new XmlDocument();
-            // The declaration is created but never appended, so the document holds only the Mail
-            // element.
-            l_xmlDoc.CreateXmlDeclaration( "1.0", "iso-8859-1", "yes" );
+                // Read's result is not checked; if the idea row is gone, the column reads below throw.
+                l_reader.Read();
+                XmlDocument l_xmlDoc = new XmlDocument();
+                // The declaration is created but never appended, so the document holds only the Mail
+                // element.
+                l_xmlDoc.CreateXmlDeclaration( "1.0", "iso-8859-1", "yes" );
 
-            XmlNode l_xmlMail = l_xmlDoc.AppendChild( l_xmlDoc.CreateElement( "Mail" ) );
+                XmlNode l_xmlMail = l_xmlDoc.AppendChild( l_xmlDoc.CreateElement( "Mail" ) );
 
-            XmlNode l_node;
-            l_node = l_xmlMail.AppendChild( l_xmlDoc.CreateElement( "Title" ) );
+                XmlNode l_node;
+                l_node = l_xmlMail.AppendChild( l_xmlDoc.CreateElement( "Title" ) );
 
-            l_node.InnerText = "Das definierte Zeitkriterium wurde überschritten.";
-            l_node = l_xmlMail.AppendChild( l_xmlDoc.CreateElement( "IdeaTitle" ) );
-            // A string cast, so a NULL Title or Description in the row throws here.
-            l_node.InnerText = (string)l_reader[ "Title" ];
+                l_node.InnerText = "Das definierte Zeitkriterium wurde überschritten.";
+                l_node = l_xmlMail.AppendChild( l_xmlDoc.CreateElement( "IdeaTitle" ) );
+                // A string cast, so a NULL Title or Description in the row throws here.
+                l_node.InnerText = (string)l_reader[ "Title" ];
 
-            l_node = l_xmlMail.AppendChild( l_xmlDoc.CreateElement( "IdeaDescription" ) );
-            l_node.InnerText = (string)l_reader[ "Description" ];
+                l_node = l_xmlMail.AppendChild( l_xmlDoc.CreateElement( "IdeaDescription" ) );
+                l_node.InnerText = (string)l_reader[ "Description" ];
 
-            l_node = l_xmlMail.AppendChild( l_xmlDoc.CreateElement( "Reason" ) );
-            l_node.InnerText = "";
+                l_node = l_xmlMail.AppendChild( l_xmlDoc.CreateElement( "Reason" ) );
+                l_node.InnerText = "";
 
-            l_node = l_xmlMail.AppendChild( l_xmlDoc.CreateElement( "ref" ) );
-            l_node.InnerText = "Go To Idea";
+                l_node = l_xmlMail.AppendChild( l_xmlDoc.CreateElement( "ref" ) );
+                l_node.InnerText = "Go To Idea";
 
-            ILabMail l_mail = new ILabMail();
-            l_mail.Data = l_xmlDoc;
-            l_mail.Template = "C:/Inetpub/wwwroot/ILab2/App_Data/TriggerNotificationMail.xsl";
-            l_mail.SendMail( "notify@ideas.example", "Idee könnte wieder akutell sein" );
-            // Closing the connection also ends the open reader.
-            l_connection.Close();
+                ILabMail l_mail = new ILabMail();
+                l_mail.Data = l_xmlDoc;
+                l_mail.Template = "C:/Inetpub/wwwroot/ILab2/App_Data/TriggerNotificationMail.xsl";
+                l_mail.SendMail( "notify@ideas.example", "Idee könnte wieder akutell sein" );
+            }
+            finally
+            {
+                // Closing the connection also ends the open reader.
+                l_connection.Close();
+            }
         }
     }
 }

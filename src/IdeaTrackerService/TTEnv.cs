@@ -23,21 +23,26 @@ namespace IdeaTrackerService
 
             m_conn.Open();
 
-            SqlDataReader l_reader = l_cmdSelect.ExecuteReader();
-
-            while( l_reader.Read() )
+            try
             {
-                // Fires when Weight reaches the threshold Value, equal included, for example 3.0
-                // >= 3.0. Both columns must map to double, or the cast throws.
-                if( (double)l_reader[ "Weight" ] >= (double)l_reader[ "Value" ] )
+                SqlDataReader l_reader = l_cmdSelect.ExecuteReader();
+
+                while( l_reader.Read() )
                 {
-                    // ID here is taken from the joined row; both tables have an ID column, so
-                    // which one is returned depends on the column order of the join.
-                    ExecuteTrigger( (Guid)l_reader[ "ID" ], (Guid)l_reader[ "Idea_ID" ] );
+                    // Fires when Weight reaches the threshold Value, equal included, for example 3.0
+                    // >= 3.0. Both columns must map to double, or the cast throws.
+                    if( (double)l_reader[ "Weight" ] >= (double)l_reader[ "Value" ] )
+                    {
+                        // ID here is taken from the joined row; both tables have an ID column, so
+                        // which one is returned depends on the column order of the join.
+                        ExecuteTrigger( (Guid)l_reader[ "ID" ], (Guid)l_reader[ "Idea_ID" ] );
+                    }
                 }
             }
-
-            m_conn.Close();
+            finally
+            {
+                m_conn.Close();
+            }
 
         }//end CheckAll
 
@@ -83,36 +88,42 @@ namespace IdeaTrackerService
             l_cmdQuery.Parameters[ "@ID" ].Value = IdeaID;
 
             l_connection.Open();
-            SqlDataReader l_reader = l_cmdQuery.ExecuteReader();
+            try
+            {
+                SqlDataReader l_reader = l_cmdQuery.ExecuteReader();
 
-            // If no idea row exists, the reads below throw before the reminder is deactivated.
-            l_reader.Read();
-            XmlDocument l_xmlDoc = new XmlDocument();
-            l_xmlDoc.CreateXmlDeclaration( "1.0", "iso-8859-1", "yes" );
+                // If no idea row exists, the reads below throw before the reminder is deactivated.
+                l_reader.Read();
+                XmlDocument l_xmlDoc = new XmlDocument();
+                l_xmlDoc.CreateXmlDeclaration( "1.0", "iso-8859-1", "yes" );
 
-            XmlNode l_xmlMail = l_xmlDoc.AppendChild( l_xmlDoc.CreateElement( "Mail" ) );
+                XmlNode l_xmlMail = l_xmlDoc.AppendChild( l_xmlDoc.CreateElement( "Mail" ) );
 
-            XmlNode l_node;
-            l_node = l_xmlMail.AppendChild( l_xmlDoc.CreateElement( "Title" ) );
+                XmlNode l_node;
+                l_node = l_xmlMail.AppendChild( l_xmlDoc.CreateElement( "Title" ) );
 
-            l_node.InnerText = "Eine Veränderung im Umfeld hat eine Idee wieder reaktiviert:";
-            l_node = l_xmlMail.AppendChild( l_xmlDoc.CreateElement( "IdeaTitle" ) );
-            l_node.InnerText = (string)l_reader[ "Title" ];
+                l_node.InnerText = "Eine Veränderung im Umfeld hat eine Idee wieder reaktiviert:";
+                l_node = l_xmlMail.AppendChild( l_xmlDoc.CreateElement( "IdeaTitle" ) );
+                l_node.InnerText = (string)l_reader[ "Title" ];
 
-            l_node = l_xmlMail.AppendChild( l_xmlDoc.CreateElement( "IdeaDescription" ) );
-            l_node.InnerText = (string)l_reader[ "Description" ];
+                l_node = l_xmlMail.AppendChild( l_xmlDoc.CreateElement( "IdeaDescription" ) );
+                l_node.InnerText = (string)l_reader[ "Description" ];
 
-            l_node = l_xmlMail.AppendChild( l_xmlDoc.CreateElement( "Reason" ) );
-            l_node.InnerText = "";
+                l_node = l_xmlMail.AppendChild( l_xmlDoc.CreateElement( "Reason" ) );
+                l_node.InnerText = "";
 
-            l_node = l_xmlMail.AppendChild( l_xmlDoc.CreateElement( "ref" ) );
-            l_node.InnerText = "Go To Idea";
+                l_node = l_xmlMail.AppendChild( l_xmlDoc.CreateElement( "ref" ) );
+                l_node.InnerText = "Go To Idea";
 
-            ILabMail l_mail = new ILabMail();
-            l_mail.Data = l_xmlDoc;
-            l_mail.Template = "C:/Inetpub/wwwroot/ILab2/App_Data/TriggerNotificationMail.xsl";
-            l_mail.SendMail( "notify@ideas.example", "Idee könnte wieder akutell sein" );
-            l_connection.Close();
+                ILabMail l_mail = new ILabMail();
+                l_mail.Data = l_xmlDoc;
+                l_mail.Template = "C:/Inetpub/wwwroot/ILab2/App_Data/TriggerNotificationMail.xsl";
+                l_mail.SendMail( "notify@ideas.example", "Idee könnte wieder akutell sein" );
+            }
+            finally
+            {
+                l_connection.Close();
+            }
         }
     }
 }

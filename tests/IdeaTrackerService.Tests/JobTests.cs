@@ -119,11 +119,13 @@ namespace IdeaTrackerService.Tests
         public void DateReminders()
         {
             Guid l_passed = Idea();
-            Insert( "IL_IdeaTriggerDate", l_passed, DateTime.Now.AddDays( -1 ) );
+            Insert( "IL_IdeaTriggerDate", l_passed, DateTime.Now.AddDays( -1 ), false );
             Guid l_ahead = Idea();
-            Insert( "IL_IdeaTriggerDate", l_ahead, DateTime.Now.AddDays( 1 ) );
+            Insert( "IL_IdeaTriggerDate", l_ahead, DateTime.Now.AddDays( 1 ), false );
 
-            new TTDate( new SqlConnection( s_connectionString ) ).CheckAll();
+            TTDate l_date = new TTDate( new SqlConnection( s_connectionString ) );
+            l_date.CheckAll();
+            l_date.CheckAll();
 
             Assert.Equal( "Scored", Status( l_passed ) );
             Assert.Equal( 1, Mails( l_passed ) );
@@ -158,18 +160,24 @@ namespace IdeaTrackerService.Tests
         public void Service()
         {
             Guid l_idea = Idea();
-            Insert( "IL_IdeaTriggerDate", l_idea, DateTime.Now.AddMinutes( -1 ) );
+            Insert( "IL_IdeaTriggerDate", l_idea, DateTime.Now.AddMinutes( -1 ), false );
+            // A reminder whose idea is gone fails its mail; the environment reminders are still checked.
+            Guid l_orphan = Insert( "IL_IdeaTriggerDate", Guid.NewGuid(), DateTime.Now.AddMinutes( -1 ), false );
+            Guid l_envIdea = Idea();
+            Insert( "IL_IdeaTriggerEnv", l_envIdea, Insert( "IL_EnvObject", 1.0 ), 1.0, false );
             File.Delete( "service.lock" );
 
             Process l_service = Start( "mono-service", "--debug -l:service.lock IdeaTrackerService.exe" );
-            for( int l_wait = 0; l_wait < 300 && Mails( l_idea ) == 0; l_wait++ )
+            for( int l_wait = 0; l_wait < 300 && Mails( l_envIdea ) == 0; l_wait++ )
             {
                 Thread.Sleep( 100 );
             }
             Start( "kill", "-TERM " + File.ReadAllText( "service.lock" ).Trim() ).WaitForExit();
+            Field( "DELETE FROM [IL_IdeaTriggerDate] WHERE [ID] = @ID", l_orphan );
 
             Assert.Equal( "Scored", Status( l_idea ) );
             Assert.Equal( 1, Mails( l_idea ) );
+            Assert.Equal( 1, Mails( l_envIdea ) );
             Assert.True( l_service.WaitForExit( 10000 ) );
         }
     }
