@@ -7,8 +7,8 @@ namespace IdeaTrackerService
 {
     internal class TTDate : TriggerType
     {
-        public TTDate( SqlConnection s )
-            : base( s )
+        public TTDate( SqlConnection Connection )
+            : base( Connection )
         {
         }
 

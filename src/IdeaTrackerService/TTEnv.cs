@@ -7,8 +7,8 @@ namespace IdeaTrackerService
 {
     internal class TTEnv : TriggerType
     {
-        public TTEnv( SqlConnection s )
-            : base( s )
+        public TTEnv( SqlConnection Connection )
+            : base( Connection )
         {
         }
 
